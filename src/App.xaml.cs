@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LiteImageExtractor
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,305 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows;
+using System.Windows.Controls;
+using System.Drawing;
+using RentaRa.Models;
+
+namespace RentaRa.Services
+{
+    public class ImageService
+    {
+        public event EventHandler ImageSourceChanged;
+
+        #region Properties
+
+        private ushort[] rawData;
+
+        public BadPixelMap BPMap {
+            get { return bpMap; }
+        }
+
+        public bool InvertColors
+        {
+            get { return invColors; }
+            set
+            {
+                invColors = value;
+                ProcessImage();
+            }
+        }
+
+        public bool Rotate
+        {
+            get { return rotate; }
+            set
+            {
+                rotate = value;
+                ProcessImage();
+            }
+        }
+
+        public bool HideBPC
+        {
+            get { return hideBPC; }
+            set
+            { 
+                hideBPC = value;
+                ProcessImage();
+            }
+        }
+
+        public byte HistogramLimitLow
+        {
+            get { return histLow; }
+            set 
+            {
+                histLow = value;
+                ProcessImage();
+            }
+        }
+
+        public byte HistogramLimitHigh
+        {
+            get { return histHigh; }
+            set
+            {
+                histHigh = value;
+                ProcessImage();
+            }
+        }
+
+        private ushort[] nucGain;
+        private ushort[] nucOffset;
+
+
+        private int imageHeight;
+        private int imageWidth;
+        private int imageBitsPerPixel;
+        private int[] histData;
+
+        public int[] Histogram
+        {
+            get
+            {
+                return histData;
+            }
+            set
+            {
+                histData = value;
+            }
+        }
+
+        private BadPixelMap bpMap;
+        private byte histLow;
+        private byte histHigh;
+        private bool invColors;
+        private bool rotate;
+        private int imageStride;
+        private bool hideBPC;
+
+        public BitmapSource ImageSource { get; set; }
+
+        #endregion
+
+        #region Public ImageService functions
+
+        public void LoadRawGrayscaleImage(String path, int width, int height, int stride, int bitsPerPixel)
+        {
+            byte[] rawBytes = File.ReadAllBytes(path);
+
+            // return with an error code if our file size doesnt align with input params
+            if (rawBytes.Length != height * stride)
+            {
+                throw new ArgumentException("Mismatch between input data size and image resolution.");
+            }
+
+            // store pixels in arrays for use by other functions since we dont have bitmapsource
+            this.rawData = ImageProcessingService.ByteArrayToUInt16Raw(rawBytes, width, height, stride, true);
+            this.imageHeight = height;
+            this.imageWidth = width;
+            this.imageBitsPerPixel = bitsPerPixel;
+            this.imageStride = stride;
+
+            // clear out other data
+            this.nucGain = null;
+            this.nucOffset = null;
+            bpMap = new BadPixelMap(imageWidth, imageHeight);
+
+            // clear the histogram limits
+            ClearHistogramLimits();
+
+            ProcessImage();
+        }
+
+        public void LoadGrayscaleImage(String path)
+        {
+            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(path);
+
+            rawData = ImageProcessingService.GrayscaleBitmapToUint16(bmp, out imageBitsPerPixel);
+
+            this.imageHeight = bmp.Height;
+            this.imageWidth = bmp.Width;
+            this.imageStride = bmp.Width * 2; // 2 bytes per pixel for grayscale 16 bit (stride/width)
+
+            // clear out other data
+            this.nucGain = null;
+            this.nucOffset = null;
+            bpMap = new BadPixelMap(imageWidth, imageHeight);
+
+            // clear the histogram limits
+            ClearHistogramLimits();
+
+            ProcessImage();
+        }
+
+        public void LoadSingleFileNUC(String path)
+        {
+            // save these aside in case they are overwritten by intermediate functions
+            int height = this.imageHeight;
+            int width = this.imageWidth;
+            int stride = this.imageStride;
+
+            // read file into byte array
+            byte[] rawBytes = File.ReadAllBytes(path);
+
+            // split array in half
+            byte[] gainBytes = rawBytes.Take(rawBytes.Length/2).ToArray();
+            byte[] offsetBytes = rawBytes.Skip(rawBytes.Length/2).ToArray();
+
+            if(gainBytes.Length != height * stride ||  offsetBytes.Length != height * stride)
+            {
+                throw new ArgumentException("Mismatch between nuc data size and specified resolution.");
+            }
+
+            this.nucGain = ImageProcessingService.ByteArrayToUInt16Raw(gainBytes, width, height, stride, true);
+            this.nucOffset = ImageProcessingService.ByteArrayToUInt16Raw(offsetBytes, width, height, stride, true);
+
+            ProcessImage();
+        }
+
+        public void ToggleBadPixel(int x, int y)
+        {
+            this.bpMap.TogglePixel(x, y);
+            ProcessImage();
+        }
+
+        public void LoadBadPixelRaw(String path)
+        {
+            // save these aside in case they are overwritten by intermediate functions
+            int width = this.imageWidth;
+            int height = this.imageHeight;
+
+            // read file into byte array
+            byte[] rawBytes = File.ReadAllBytes(path);
+            this.bpMap = new BadPixelMap(rawBytes, width, height);
+
+            // process into 8 bit pixels
+            ProcessImage();
+        }
+
+        private void ProcessImage()
+        {
+            uint[] rgbaImage;
+            byte[] image8Bit;
+
+            // first process nuc so that when we calculate the histogram its correct for the image we have
+            if(nucGain != null && nucOffset != null)
+            {
+                // apply nuc
+                ushort[] temp = ImageProcessingService.ApplyNucToRaw(rawData, nucGain, nucOffset, imageWidth, imageHeight, imageBitsPerPixel);
+
+                // convert to 8 bit
+                image8Bit = ImageProcessingService.ConvertTo8BitGrayscale(temp, imageBitsPerPixel);
+            }
+            else
+            {
+                // convert to 8 bit
+                image8Bit = ImageProcessingService.ConvertTo8BitGrayscale(rawData, imageBitsPerPixel);
+            }
+
+            // invert before the histogram so the plot matches the displayed image
+            if (InvertColors)
+            {
+                ImageProcessingService.InvertColors8BitRaw(image8Bit);
+            }
+
+            // calculate histogram of the unstretched image
+            Histogram = ImageProcessingService.Calculate8BitHistogram(image8Bit);
+
+            // stretch to the histogram limits
+            ImageProcessingService.Strech8BitGrayscaleRaw(image8Bit, HistogramLimitLow, HistogramLimitHigh);
+
+            // convert to rgba, marking bad pixels unless they are hidden
+            if (bpMap != null && !hideBPC)
+            {
+                rgbaImage = ImageProcessingService.ApplyBadPixelsToGrayscale8Bit(image8Bit, bpMap);
+            }
+            else
+            {
+                rgbaImage = ImageProcessingService.Grayscale8BitToBGRARaw(image8Bit);
+            }
+
+            if (Rotate)
+            {
+                ImageProcessingService.RotateRGBARaw(rgbaImage);
+            }
+
+            ImageSource = ImageProcessingService.BGRARawtoBitmapSource(rgbaImage, imageWidth, imageHeight);
+            OnImageSourceUpdated();
+        }
+
+        public void LoadBadPixelList(String path)
+        {
+            // save these aside in case they are overwritten by intermediate functions
+            int width = this.imageWidth;
+            int height = this.imageHeight;
+
+            // read file into array of strings
+            string[] lines = File.ReadAllLines(path);
+            this.bpMap = new BadPixelMap(lines, width, height);
+
+            // process into 8 bit pixels
+            ProcessImage();
+        }
+
+        public void OnHistogramThresholdChanged(object sender, double value)
+        {
+            MoveableLineAnnotation row = (MoveableLineAnnotation)sender;
+            if (row.Text == "Min")
+            {
+                HistogramLimitLow = (byte)value;
+            }
+            else if (row.Text == "Max")
+            {
+                HistogramLimitHigh = (byte)value;
+            }
+            else
+            {
+                throw new ArgumentException("Unknown line annotation changed!");
+            }
+
+            ProcessImage();
+        }
+
+        #endregion
+
+        #region Private ImageService functions
+
+        protected virtual void OnImageSourceUpdated()
+        {
+            this.ImageSourceChanged(this, null);
+        }
+
+        private void ClearHistogramLimits()
+        {
+            histLow = 0;
+            histHigh = byte.MaxValue;
+        }
+
+        #endregion
+    }
+}
