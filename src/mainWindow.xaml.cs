@@ -122,6 +122,7 @@ namespace RentaRa
                 LoadHistogram(imgService.Histogram);
 
                 // Toggleable states
+                this.IsNUCActive = false;
                 this.IsRAWActive = true;
             }
             catch (Exception ex)
@@ -166,15 +167,22 @@ namespace RentaRa
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void OnLoadNucCombined(object sender, RoutedEventArgs e) {
-            var dialog = new Microsoft.Win32.OpenFileDialog {
-                Title = "Open a NUC file (combined)"
-            };
-            if (dialog.ShowDialog() == false)
-                return;
+            try
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog {
+                    Title = "Open a NUC file (combined)"
+                };
+                if (dialog.ShowDialog() == false)
+                    return;
 
-            imgService.LoadSingleFileNUC(dialog.FileName);
-            LoadHistogram(imgService.Histogram);
-            this.IsNUCActive = true;
+                imgService.LoadSingleFileNUC(dialog.FileName);
+                LoadHistogram(imgService.Histogram);
+                this.IsNUCActive = true;
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>

@@ -361,5 +361,30 @@ namespace RentaRa.Services
             return output;
         }
 
+        internal static uint[] CreateGainVisualizationRaw(ushort[] gain, double minGain, double maxGain)
+        {
+            byte[] image8Bit = new byte[gain.Length];
+
+            for (int i = 0; i < gain.Length; i++)
+            {
+                // gain is Q13 fixed point (8192 = 1.0)
+                double g = gain[i] / (double)(1 << 13);
+                if (g < minGain)
+                {
+                    image8Bit[i] = 0;
+                }
+                else if (g > maxGain || maxGain <= minGain)
+                {
+                    image8Bit[i] = 255;
+                }
+                else
+                {
+                    image8Bit[i] = (byte)((g - minGain) * 255 / (maxGain - minGain));
+                }
+            }
+
+            return Grayscale8BitToBGRARaw(image8Bit);
+        }
+
     }
 }
