@@ -191,7 +191,21 @@ namespace RentaRa
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void OnLoadNucSeparate(object sender, RoutedEventArgs e)
-        { }
+        {
+            try
+            {
+                string gainPath = DialogService.OpenLocalFileDialog("Open a NUC gain file");
+                string offsetPath = DialogService.OpenLocalFileDialog("Open a NUC offset file");
+
+                imgService.LoadSeparateFileNUC(gainPath, offsetPath);
+                LoadHistogram(imgService.Histogram);
+                this.IsNUCActive = true;
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
 
         /// <summary>
         /// Handle requests to load a Bad Pixel Calibration correction file
@@ -381,9 +395,48 @@ namespace RentaRa
         private void OnAutoSelectBP(object sender, RoutedEventArgs e)
         {  }
 
+        /// <summary>
+        /// Handles requests to compute a two-point NUC from a low and a high raw file
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         private void OnTwoPointNUC(object sender, RoutedEventArgs e) {
+            try
+            {
+                TwoPointNucWindow nucWindow = new TwoPointNucWindow
+                {
+                    Owner = this
+                };
+                if (nucWindow.ShowDialog() == false)
+                    return;
+
+                imgService.SaveTwoPointNUC(nucWindow.LowFilename, nucWindow.HighFilename, nucWindow.ParamWidth, nucWindow.ParamHeight,
+                    nucWindow.IsCombinedOutput ? nucWindow.OutputFilename : null, nucWindow.GainOutputFilename, nucWindow.OffsetOutputFilename);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
         }
-        private void OnOnePointNUC(object sender, RoutedEventArgs e) { }
+
+        /// <summary>
+        /// Handles requests to flatten the current image with a one-point NUC
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void OnOnePointNUC(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                imgService.ApplyOnePointNUC();
+                LoadHistogram(imgService.Histogram);
+                this.IsNUCActive = true;
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
 
         /// <summary>
         /// Handles requests to create a new Default .NUC html file at the specified path
@@ -392,7 +445,20 @@ namespace RentaRa
         /// <param name="e"></param>
         private void OnCreateDefaultFile(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                var dialog = new SaveFileDialog();
+                dialog.Title = "Save a default NUC file";
 
+                if (dialog.ShowDialog() == false)
+                    return;
+
+                imgService.SaveDefaultNUC(dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>

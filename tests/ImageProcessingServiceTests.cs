@@ -72,6 +72,47 @@ namespace RentaRa.Tests
         }
 
         [Fact]
+        public void TwoPointNuc_FlattensItsLowAndHighFramesAndKeepsUnitGainWhereTheyAreEqual()
+        {
+            ushort[] low = { 100, 200, 150 };
+            ushort[] high = { 500, 400, 150 };
+
+            ImageProcessingService.CalculateTwoPointNuc(low, high, out ushort[] gain, out ushort[] offset);
+            // written and read back as a combined file
+            byte[] file = ImageProcessingService.UInt16RawToByteArray(gain).Concat(ImageProcessingService.UInt16RawToByteArray(offset)).ToArray();
+            gain = ImageProcessingService.ByteArrayToUInt16Raw(file.Take(6).ToArray(), 3, 1, 6, true);
+            offset = ImageProcessingService.ByteArrayToUInt16Raw(file.Skip(6).ToArray(), 3, 1, 6, true);
+
+            Assert.Equal(new ushort[] { 4096, 8192, 8192 }, gain);
+            Assert.Equal(new ushort[] { 150, 150, 150 }, ImageProcessingService.ApplyNucToRaw(low, gain, offset, 3, 1, 12));
+            Assert.Equal(new ushort[] { 350, 350, 150 }, ImageProcessingService.ApplyNucToRaw(high, gain, offset, 3, 1, 12));
+        }
+
+        [Fact]
+        public void OnePointNuc_FlattensTheFrameCorrectedWithTheCurrentGain()
+        {
+            ushort[] image = { 100, 103, 110, 90 };
+            ushort[] gain = { 8192, 4096, 16384, 8192 };
+
+            ushort[] offset = ImageProcessingService.CalculateOnePointNucOffset(image, gain);
+
+            Assert.Equal(new ushort[] { 115, 115, 115, 115 }, ImageProcessingService.ApplyNucToRaw(image, gain, offset, 2, 2, 12));
+        }
+
+        [Fact]
+        public void DefaultNucFile_LeavesTheFrameUnchanged()
+        {
+            ushort[] image = { 0, 1, 2048, 4095 };
+
+            byte[] file = ImageProcessingService.CreateDefaultNucFile(2, 2);
+            ushort[] gain = ImageProcessingService.ByteArrayToUInt16Raw(file.Take(8).ToArray(), 2, 2, 4, true);
+            ushort[] offset = ImageProcessingService.ByteArrayToUInt16Raw(file.Skip(8).ToArray(), 2, 2, 4, true);
+
+            Assert.Equal(16, file.Length);
+            Assert.Equal(image, ImageProcessingService.ApplyNucToRaw(image, gain, offset, 2, 2, 12));
+        }
+
+        [Fact]
         public void BadPixels_AreShownInRed()
         {
             BadPixelMap map = new BadPixelMap(2, 2);

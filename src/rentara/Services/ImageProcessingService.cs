@@ -1,5 +1,6 @@
 using RentaRa.Models;
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -384,6 +385,65 @@ namespace RentaRa.Services
             }
 
             return Grayscale8BitToBGRARaw(image8Bit);
+        }
+
+        public static byte[] UInt16RawToByteArray(ushort[] data)
+        {
+            byte[] output = new byte[data.Length * 2];
+
+            // write each pixel as a little endian 16 bit word
+            for (int i = 0; i < data.Length; i++)
+            {
+                output[2 * i] = (byte)(data[i] & 0xFF);
+                output[2 * i + 1] = (byte)(data[i] >> 8);
+            }
+
+            return output;
+        }
+
+        public static void CalculateTwoPointNuc(ushort[] low, ushort[] high, out ushort[] gain, out ushort[] offset)
+        {
+            double meanLow = low.Average(v => (double)v);
+            double meanHigh = high.Average(v => (double)v);
+            gain = new ushort[low.Length];
+            offset = new ushort[low.Length];
+
+            // bring the low frame to its mean and the high frame to its mean
+            for (int i = 0; i < low.Length; i++)
+            {
+                // a pixel that doesnt respond keeps unit gain
+                double g = high[i] == low[i] ? 1 : (meanHigh - meanLow) / (high[i] - low[i]);
+                gain[i] = (ushort)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(g * (1 << 13))));
+                offset[i] = ToNucOffset(Math.Round(meanLow - g * low[i]));
+            }
+        }
+
+        public static ushort[] CalculateOnePointNucOffset(ushort[] image, ushort[] gain)
+        {
+            // the frame corrected with the gain alone, and its mean
+            double[] scaled = image.Select((v, i) => v * (double)gain[i] / (1 << 13)).ToArray();
+            double mean = Math.Round(scaled.Average());
+            ushort[] offset = new ushort[image.Length];
+
+            for (int i = 0; i < image.Length; i++)
+            {
+                // round up so that the truncation in ApplyNucToRaw lands on the mean
+                offset[i] = ToNucOffset(Math.Ceiling(mean - scaled[i]));
+            }
+            return offset;
+        }
+
+        public static byte[] CreateDefaultNucFile(int width, int height)
+        {
+            // unit gain and zero offset
+            ushort[] gain = Enumerable.Repeat((ushort)(1 << 13), width * height).ToArray();
+            return UInt16RawToByteArray(gain).Concat(UInt16RawToByteArray(new ushort[width * height])).ToArray();
+        }
+
+        private static ushort ToNucOffset(double value)
+        {
+            // offsets are stored as signed shorts
+            return (ushort)(short)Math.Max(short.MinValue, Math.Min(short.MaxValue, value));
         }
 
     }

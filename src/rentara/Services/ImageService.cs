@@ -109,16 +109,8 @@ namespace RentaRa.Services
 
         public void LoadRawGrayscaleImage(String path, int width, int height, int stride, int bitsPerPixel)
         {
-            byte[] rawBytes = File.ReadAllBytes(path);
-
-            // return with an error code if our file size doesnt align with input params
-            if (rawBytes.Length != height * stride)
-            {
-                throw new ArgumentException("Mismatch between input data size and image resolution.");
-            }
-
             // store pixels in arrays for use by other functions since we dont have bitmapsource
-            this.rawData = ImageProcessingService.ByteArrayToUInt16Raw(rawBytes, width, height, stride, true);
+            this.rawData = ReadRawFrame(path, width, height, stride);
             this.imageHeight = height;
             this.imageWidth = width;
             this.imageBitsPerPixel = bitsPerPixel;
@@ -158,11 +150,6 @@ namespace RentaRa.Services
 
         public void LoadSingleFileNUC(String path)
         {
-            // save these aside in case they are overwritten by intermediate functions
-            int height = this.imageHeight;
-            int width = this.imageWidth;
-            int stride = this.imageStride;
-
             // read file into byte array
             byte[] rawBytes = File.ReadAllBytes(path);
 
@@ -170,15 +157,50 @@ namespace RentaRa.Services
             byte[] gainBytes = rawBytes.Take(rawBytes.Length/2).ToArray();
             byte[] offsetBytes = rawBytes.Skip(rawBytes.Length/2).ToArray();
 
-            if(gainBytes.Length != height * stride ||  offsetBytes.Length != height * stride)
-            {
-                throw new ArgumentException("Mismatch between nuc data size and specified resolution.");
-            }
+            LoadNUC(gainBytes, offsetBytes);
+        }
 
-            this.nucGain = ImageProcessingService.ByteArrayToUInt16Raw(gainBytes, width, height, stride, true);
-            this.nucOffset = ImageProcessingService.ByteArrayToUInt16Raw(offsetBytes, width, height, stride, true);
+        public void LoadSeparateFileNUC(String gainPath, String offsetPath)
+        {
+            LoadNUC(File.ReadAllBytes(gainPath), File.ReadAllBytes(offsetPath));
+        }
+
+        public void ApplyOnePointNUC()
+        {
+            CheckImageLoaded();
+
+            // keep the current gain, unit gain without a nuc
+            ushort[] gain = nucGain ?? Enumerable.Repeat((ushort)(1 << 13), rawData.Length).ToArray();
+            this.nucOffset = ImageProcessingService.CalculateOnePointNucOffset(rawData, gain);
+            this.nucGain = gain;
 
             ProcessImage();
+        }
+
+        public void SaveTwoPointNUC(String lowPath, String highPath, int width, int height, String combinedPath, String gainPath, String offsetPath)
+        {
+            ushort[] low = ReadRawFrame(lowPath, width, height, width * 2);
+            ushort[] high = ReadRawFrame(highPath, width, height, width * 2);
+            ImageProcessingService.CalculateTwoPointNuc(low, high, out ushort[] gain, out ushort[] offset);
+
+            byte[] gainBytes = ImageProcessingService.UInt16RawToByteArray(gain);
+            byte[] offsetBytes = ImageProcessingService.UInt16RawToByteArray(offset);
+
+            if (combinedPath != null)
+            {
+                File.WriteAllBytes(combinedPath, gainBytes.Concat(offsetBytes).ToArray());
+            }
+            else
+            {
+                File.WriteAllBytes(gainPath, gainBytes);
+                File.WriteAllBytes(offsetPath, offsetBytes);
+            }
+        }
+
+        public void SaveDefaultNUC(String path)
+        {
+            CheckImageLoaded();
+            File.WriteAllBytes(path, ImageProcessingService.CreateDefaultNucFile(imageWidth, imageHeight));
         }
 
         public void ToggleBadPixel(int x, int y)
@@ -298,6 +320,45 @@ namespace RentaRa.Services
         {
             histLow = 0;
             histHigh = byte.MaxValue;
+        }
+
+        private static ushort[] ReadRawFrame(String path, int width, int height, int stride)
+        {
+            byte[] rawBytes = File.ReadAllBytes(path);
+
+            // return with an error code if our file size doesnt align with input params
+            if (rawBytes.Length != height * stride)
+            {
+                throw new ArgumentException("Mismatch between input data size and image resolution.");
+            }
+
+            return ImageProcessingService.ByteArrayToUInt16Raw(rawBytes, width, height, stride, true);
+        }
+
+        private void LoadNUC(byte[] gainBytes, byte[] offsetBytes)
+        {
+            // save these aside in case they are overwritten by intermediate functions
+            int height = this.imageHeight;
+            int width = this.imageWidth;
+            int stride = this.imageStride;
+
+            if(gainBytes.Length != height * stride ||  offsetBytes.Length != height * stride)
+            {
+                throw new ArgumentException("Mismatch between nuc data size and specified resolution.");
+            }
+
+            this.nucGain = ImageProcessingService.ByteArrayToUInt16Raw(gainBytes, width, height, stride, true);
+            this.nucOffset = ImageProcessingService.ByteArrayToUInt16Raw(offsetBytes, width, height, stride, true);
+
+            ProcessImage();
+        }
+
+        private void CheckImageLoaded()
+        {
+            if (rawData == null)
+            {
+                throw new InvalidOperationException("No image is loaded.");
+            }
         }
 
         #endregion
