@@ -261,7 +261,24 @@ namespace RentaRa
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnLoadBadPixelLynred(object sender, RoutedEventArgs e) { }
+        private void OnLoadBadPixelLynred(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog
+                {
+                    Title = "Open bad pixel file (Lynred)"
+                };
+                if (dialog.ShowDialog() == false)
+                    return;
+
+                imgService.LoadBadPixelRaw(dialog.FileName, true);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
 
         /// <summary>
         /// Handles requests to save the currently opened image
@@ -393,7 +410,23 @@ namespace RentaRa
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void OnAutoSelectBP(object sender, RoutedEventArgs e)
-        {  }
+        {
+            try
+            {
+                AutoSelectBadPixelsWindow selectWindow = new AutoSelectBadPixelsWindow
+                {
+                    Owner = this
+                };
+                if (selectWindow.ShowDialog() == false)
+                    return;
+
+                imgService.AutoSelectBadPixels(selectWindow.Coefficient, selectWindow.ClearExisting);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
 
         /// <summary>
         /// Handles requests to compute a two-point NUC from a low and a high raw file

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using RentaRa.Models;
 using Xunit;
 
@@ -35,6 +36,47 @@ namespace RentaRa.Tests
 
             Assert.Equal("Invalid bad pixel in text file on line: 2", outOfRange.Message);
             Assert.Equal("Failed to parse bad pixel text file on line: 3", malformed.Message);
+        }
+
+        [Fact]
+        public void Lynred_ReadsTheMostSignificantBitAsTheLeftmostPixel()
+        {
+            BadPixelMap map = new BadPixelMap(new byte[] { 0x80, 0x01, 0x00, 0x20 }, 16, 2, true);
+
+            Assert.Equal(new[] { new BadPixel(0, 0), new BadPixel(15, 0), new BadPixel(10, 1) }, map.Pixels);
+        }
+
+        private static ushort[] FrameWithHotAndColdPixel()
+        {
+            // 10 x 10 at 100, hot at (3, 2), cold at (7, 9): both about 7 deviations from the mean
+            ushort[] image = Enumerable.Repeat((ushort)100, 100).ToArray();
+            image[23] = 200;
+            image[97] = 0;
+            return image;
+        }
+
+        [Fact]
+        public void AutoSelect_MarksPixelsFurtherThanCoefficientDeviationsFromTheMean()
+        {
+            BadPixelMap map = new BadPixelMap(10, 10);
+
+            map.AutoSelect(FrameWithHotAndColdPixel(), 8, false);
+            Assert.Empty(map.Pixels);
+            map.AutoSelect(FrameWithHotAndColdPixel(), 2.5, false);
+            Assert.Equal(new[] { new BadPixel(3, 2), new BadPixel(7, 9) }, map.Pixels);
+        }
+
+        [Fact]
+        public void AutoSelect_KeepsMarkedPixelsWithoutDuplicatesOrClearsThem()
+        {
+            BadPixelMap map = new BadPixelMap(10, 10);
+            map.TogglePixel(0, 0);
+            map.TogglePixel(3, 2);
+
+            map.AutoSelect(FrameWithHotAndColdPixel(), 2.5, false);
+            Assert.Equal(new[] { new BadPixel(0, 0), new BadPixel(3, 2), new BadPixel(7, 9) }, map.Pixels);
+            map.AutoSelect(FrameWithHotAndColdPixel(), 2.5, true);
+            Assert.Equal(new[] { new BadPixel(3, 2), new BadPixel(7, 9) }, map.Pixels);
         }
 
         [Fact]

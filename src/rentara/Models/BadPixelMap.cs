@@ -30,9 +30,9 @@ namespace RentaRa.Models
             Height = height;
         }
 
-        public BadPixelMap(byte[] data, int width, int height)
+        public BadPixelMap(byte[] data, int width, int height, bool msbFirst = false)
         {
-            Pixels = RawToMap(data, width, height);
+            Pixels = RawToMap(data, width, height, msbFirst);
             Width = width;
             Height = height;
         }
@@ -84,7 +84,7 @@ namespace RentaRa.Models
             return output;
         }
 
-        private List<BadPixel> RawToMap(byte[] data, int width, int height)
+        private List<BadPixel> RawToMap(byte[] data, int width, int height, bool msbFirst)
         {
             // allocate area for map
             List<BadPixel> output = new List<BadPixel>();
@@ -100,11 +100,11 @@ namespace RentaRa.Models
                     // save it for the loop
                     byte temp = data[byteIndex];
 
-                    // loop 8 bits from right to left
+                    // loop 8 bits from right to left, or from left to right when the msb is the leftmost pixel
                     for (int bit = 0; bit < 8; bit++)
                     {
                         uint mask = 1;
-                        if ((temp & (mask << bit)) != 0)
+                        if ((temp & (mask << (msbFirst ? 7 - bit : bit))) != 0)
                         {
                             output.Add(new BadPixel(column + bit, row));
                         }
@@ -155,6 +155,28 @@ namespace RentaRa.Models
             }
 
             Pixels.Add(new BadPixel(x, y));
+        }
+
+        public void AutoSelect(ushort[] image, double coefficient, bool clearExisting)
+        {
+            if (clearExisting)
+            {
+                Pixels.Clear();
+            }
+
+            // mean and standard deviation of the frame
+            double mean = image.Average(v => (double)v);
+            double deviation = Math.Sqrt(image.Average(v => (v - mean) * (v - mean)));
+
+            // mark every pixel further than coefficient deviations from the mean
+            for (int i = 0; i < image.Length; i++)
+            {
+                BadPixel p = new BadPixel(i % Width, i / Width);
+                if (Math.Abs(image[i] - mean) > coefficient * deviation && !IsPixelInMap(Pixels, p))
+                {
+                    Pixels.Add(p);
+                }
+            }
         }
 
         private bool IsPixelInMap(List<BadPixel> map, BadPixel input)

@@ -197,6 +197,19 @@ namespace RentaRa.Services
             }
         }
 
+        public void AutoSelectBadPixels(double coefficient, bool clearExisting)
+        {
+            CheckImageLoaded();
+
+            // select on the image as it is corrected
+            ushort[] image = nucGain != null && nucOffset != null
+                ? ImageProcessingService.ApplyNucToRaw(rawData, nucGain, nucOffset, imageWidth, imageHeight, imageBitsPerPixel)
+                : rawData;
+            bpMap.AutoSelect(image, coefficient, clearExisting);
+
+            ProcessImage();
+        }
+
         public void SaveDefaultNUC(String path)
         {
             CheckImageLoaded();
@@ -209,7 +222,7 @@ namespace RentaRa.Services
             ProcessImage();
         }
 
-        public void LoadBadPixelRaw(String path)
+        public void LoadBadPixelRaw(String path, bool msbFirst = false)
         {
             // save these aside in case they are overwritten by intermediate functions
             int width = this.imageWidth;
@@ -217,7 +230,7 @@ namespace RentaRa.Services
 
             // read file into byte array
             byte[] rawBytes = File.ReadAllBytes(path);
-            this.bpMap = new BadPixelMap(rawBytes, width, height);
+            this.bpMap = new BadPixelMap(rawBytes, width, height, msbFirst);
 
             // process into 8 bit pixels
             ProcessImage();
