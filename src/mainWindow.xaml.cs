@@ -118,7 +118,7 @@ namespace RentaRa
                 if (rawParamWindow.ShowDialog() == false)
                     return;
 
-                imgService.LoadRawGrayscaleImage(rawParamWindow.Filename, rawParamWindow.ParamWidth, rawParamWindow.ParamHeight, 1280, 12);
+                imgService.LoadRawGrayscaleImage(rawParamWindow.Filename, rawParamWindow.ParamWidth, rawParamWindow.ParamHeight, rawParamWindow.ParamWidth * 2, 12);
                 LoadHistogram(imgService.Histogram);
 
                 // Toggleable states

@@ -18,7 +18,7 @@ namespace RentaRa.Tests
         [Fact]
         public void OpenRaw_ReadsLittleEndian12BitWordsAndShiftsThemTo8Bit()
         {
-            // one row of 640 pixels, as OnLoadRawImage reads it with a stride of 1280
+            // one row of 640 pixels, as OnLoadRawImage reads it with a stride of width * 2 = 1280
             byte[] bytes = new byte[1280];
             bytes[0] = 0xFF; bytes[1] = 0x0F;
             bytes[2] = 0x10; bytes[3] = 0x00;
