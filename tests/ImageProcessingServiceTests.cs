@@ -158,6 +158,10 @@ namespace RentaRa.Tests
             image = new byte[] { 75 };
             ImageProcessingService.Strech8BitGrayscaleRaw(image, 50, 100);
             Assert.Equal(127, image[0]);
+            // Min and Max dragged onto the same level
+            image = new byte[] { 49, 50, 51 };
+            ImageProcessingService.Strech8BitGrayscaleRaw(image, 50, 50);
+            Assert.Equal(new byte[] { 0, 255, 255 }, image);
         }
 
         [Fact]

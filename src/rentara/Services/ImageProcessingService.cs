@@ -147,7 +147,8 @@ namespace RentaRa.Services
                 for (int x = 0; x < bmp.Width; x++)
                 {
                     System.Drawing.Color col = bmp.GetPixel(x, y);
-                    output[y * bmp.Width + x] = col.R;
+                    // GetPixel gives 8 bits a channel, so scale it up to the depth reported below
+                    output[y * bmp.Width + x] = (ushort)(col.R << (bitsPerPixel / 3 - 8));
                 }
             }
 
@@ -235,7 +236,7 @@ namespace RentaRa.Services
                 {
                     image[i] = 0;
                 }
-                else if (image[i] > max)
+                else if (image[i] >= max)
                 {
                     image[i] = 255;
                 }
