@@ -10,10 +10,10 @@ namespace RentaRa.Models
         public int X { get; set; }
         public int Y { get; set; }
 
-        public BadPixel(int width, int height)
+        public BadPixel(int x, int y)
         {
-            X = width;
-            Y = height;
+            X = x;
+            Y = y;
         }
     }
 
