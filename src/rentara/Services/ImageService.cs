@@ -303,12 +303,12 @@ namespace RentaRa.Services
 
         public void OnHistogramThresholdChanged(object sender, double value)
         {
-            MoveableLineAnnotation row = (MoveableLineAnnotation)sender;
-            if (row.Text == "Min")
+            MoveableLineAnnotation line = (MoveableLineAnnotation)sender;
+            if (line.Text == "Min")
             {
                 HistogramLimitLow = (byte)value;
             }
-            else if (row.Text == "Max")
+            else if (line.Text == "Max")
             {
                 HistogramLimitHigh = (byte)value;
             }
