@@ -472,7 +472,7 @@ namespace RentaRa
         }
 
         /// <summary>
-        /// Handles requests to create a new Default .NUC html file at the specified path
+        /// Handles requests to create a new Default .NUC file at the specified path
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
